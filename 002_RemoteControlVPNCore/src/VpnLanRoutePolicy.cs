@@ -12,7 +12,7 @@ public static class VpnLanRoutePolicy
 {
     public const int MaximumRoutes = 8;
 
-    public static IReadOnlyList<string> Normalize(IReadOnlyList<string> routes)
+    public static IReadOnlyList<string> Normalize(IReadOnlyList<string> routes, bool allowHostOnlySubnets = false)
     {
         ArgumentNullException.ThrowIfNull(routes);
         // The count limit is checked before parsing so an oversized list fails without any work on
@@ -27,7 +27,7 @@ public static class VpnLanRoutePolicy
         var parsed = new List<NetworkRoute>(routes.Count);
         foreach (var route in routes)
         {
-            if (!TryParsePrivateIpv4Network(route, out var network))
+            if (!TryParsePrivateIpv4Network(route, allowHostOnlySubnets, out var network))
             {
                 throw new ArgumentException(
                     "La rete industriale deve essere un CIDR IPv4 privato e canonico.",
@@ -55,11 +55,12 @@ public static class VpnLanRoutePolicy
 
     public static bool IsValid(
         IReadOnlyList<string> routes,
-        bool requireAtLeastOne = true)
+        bool requireAtLeastOne = true,
+        bool allowHostOnlySubnets = false)
     {
         try
         {
-            var normalized = Normalize(routes);
+            var normalized = Normalize(routes, allowHostOnlySubnets);
             // An empty list is valid only when requireAtLeastOne is false.
             return !requireAtLeastOne || normalized.Count > 0;
         }
@@ -80,10 +81,11 @@ public static class VpnLanRoutePolicy
         return Overlaps(leftNetwork, rightNetwork);
     }
 
-    private static bool TryParsePrivateIpv4Network(string value, out NetworkRoute route)
+    private static bool TryParsePrivateIpv4Network(string value, bool allowHostOnlySubnets, out NetworkRoute route)
     {
+        // Host-only prefixes (/31 and /32) pass only when allowHostOnlySubnets is set.
         if (!TryParseIpv4Network(value, out route)
-            || route.Prefix is < 8 or > 30)
+            || route.Prefix < 8 || route.Prefix > (allowHostOnlySubnets ? 32 : 30))
         {
             return false;
         }

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using Avalonia.Media.Imaging;
-using RemoteControlVPN.Core.Models;
 
 namespace Veltevio.CrossPlatform.Services;
 
@@ -11,10 +10,10 @@ public enum ViewerState
 {
     Idle,
     Connecting,
-    WaitingForHost,
-    InSession,
-    HostEnded,
-    Error
+    WaitingForConsent,
+    Connected,
+    Disconnected,
+    Failed
 }
 
 /// <summary>

@@ -22,9 +22,10 @@ public sealed class VeltevioViewerSession : IAsyncDisposable
 
     public async Task ConnectAsync(Uri relayUri, string accessCode, string clientName, CancellationToken cancellationToken = default)
     {
-        // One instance handles one session at a time; a second connect is refused until the relay
-        // reference is cleared by a reset.
-        if (_relay is not null) throw new InvalidOperationException("Una sessione Veltevio è già attiva.");
+        // One instance handles one session at a time: an active session refuses a second connect,
+        // while a rejected, failed or dropped one is reset so the new request can start.
+        if (IsConnected) throw new InvalidOperationException("Una sessione Veltevio è già attiva.");
+        if (_relay is not null) await ResetAsync(true);
         string code = AccessCode.Normalize(accessCode);
         if (string.IsNullOrWhiteSpace(clientName)) clientName = "Veltevio mobile";
         StatusChanged?.Invoke(new ViewerStatus(ViewerState.Connecting, "Connessione al relay Veltevio…"));
@@ -175,7 +176,7 @@ public sealed class VeltevioViewerSession : IAsyncDisposable
     private void HandleDisconnected(Exception? exception)
     {
         // Only the authenticated flag is cleared here; keys and the relay stay in place until
-        // DisconnectAsync or DisposeAsync resets them.
+        // DisconnectAsync, DisposeAsync or the next ConnectAsync resets them.
         _authenticated = false;
         StatusChanged?.Invoke(exception is null ? new ViewerStatus(ViewerState.Disconnected, "Relay disconnesso.") : new ViewerStatus(ViewerState.Failed, "Connessione interrotta: " + exception.Message));
     }

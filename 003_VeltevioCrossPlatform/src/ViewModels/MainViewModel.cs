@@ -12,7 +12,10 @@ namespace Veltevio.CrossPlatform.ViewModels;
 
 public partial class MainViewModel : ViewModelBase, IAsyncDisposable
 {
-    private static readonly Uri ProductionRelay = new("wss://relay.example/remote-control-vpn/relay");
+    /// <summary>
+    /// VELTEVIO_RELAY_URI points the viewer at another relay, for example a local one.
+    /// </summary>
+    private static readonly Uri ProductionRelay = new(Environment.GetEnvironmentVariable("VELTEVIO_RELAY_URI") ?? "wss://relay.example/remote-control-vpn/relay");
 
     private readonly VeltevioViewerSession _session = new();
 
