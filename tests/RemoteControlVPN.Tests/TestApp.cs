@@ -56,14 +56,19 @@ public static class TestApp
         }
     }
 
-    private static RelayStandIn StartStandIn()
+    public static int FreePort()
     {
         var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         probe.Start();
         var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        return port;
+    }
+
+    private static RelayStandIn StartStandIn()
+    {
         var picture = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "remote-desktop.png"));
-        var standIn = new RelayStandIn(port, picture, line => { lock (Lines) Lines.Add(line); });
+        var standIn = new RelayStandIn(FreePort(), picture, line => { lock (Lines) Lines.Add(line); });
         standIn.Start();
         return standIn;
     }
