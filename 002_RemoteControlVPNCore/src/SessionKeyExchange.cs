@@ -32,7 +32,7 @@ public sealed class SessionKeyExchange : IDisposable
     public string SignClientOffer(DeviceIdentity identity, string code)
     {
         ArgumentNullException.ThrowIfNull(identity);
-        return identity.Sign($"{ClientOfferLabel}\n{AccessCode.Normalize(code)}\n{PublicKey}");
+        return identity.Sign(CreateClientTranscript(AccessCode.Normalize(code), PublicKey));
     }
 
     /// <summary>
@@ -40,7 +40,7 @@ public sealed class SessionKeyExchange : IDisposable
     /// </summary>
     public static bool VerifyClientOffer(string clientIdentityPublicKey, string code, string clientKeyExchangePublicKey, string signature) =>
         AccessCode.TryNormalize(code, out var normalized)
-        && DeviceIdentity.Verify(clientIdentityPublicKey, $"{ClientOfferLabel}\n{normalized}\n{clientKeyExchangePublicKey}", signature);
+        && DeviceIdentity.Verify(clientIdentityPublicKey, CreateClientTranscript(normalized, clientKeyExchangePublicKey), signature);
 
     /// <summary>
     /// Firma, lato Host, la richiesta, la chiave effimera dell'Host e quella del client.
@@ -84,6 +84,9 @@ public sealed class SessionKeyExchange : IDisposable
             HashAlgorithmName.SHA256,
             Encoding.UTF8.GetBytes($"{MasterKeyLabel}\n{sessionId}"));
     }
+
+    private static string CreateClientTranscript(string normalizedCode, string clientKeyExchangePublicKey) =>
+        $"{ClientOfferLabel}\n{normalizedCode}\n{clientKeyExchangePublicKey}";
 
     private static string CreateHostTranscript(string requestId, string hostKeyExchangePublicKey, string clientKeyExchangePublicKey) =>
         $"{HostOfferLabel}\n{requestId}\n{hostKeyExchangePublicKey}\n{clientKeyExchangePublicKey}";
