@@ -42,6 +42,7 @@ public sealed class VeltevioViewerSession : IAsyncDisposable
         try
         {
             await relay.ConnectAsync(relayUri, cancellationToken);
+            StatusChanged?.Invoke(new ViewerStatus(ViewerState.WaitingForConsent, "Richiesta inviata: attendo l'approvazione sul PC remoto."));
             await relay.SendAsync(new RelayMessage
             {
                 Type = "session.request",
@@ -52,7 +53,6 @@ public sealed class VeltevioViewerSession : IAsyncDisposable
                 KeyExchangePublicKey = _keyExchange.PublicKey,
                 KeyExchangeSignature = _keyExchange.SignClientOffer(_identity, code)
             }, cancellationToken);
-            StatusChanged?.Invoke(new ViewerStatus(ViewerState.WaitingForConsent, "Richiesta inviata: attendo l'approvazione sul PC remoto."));
         }
         catch
         {
