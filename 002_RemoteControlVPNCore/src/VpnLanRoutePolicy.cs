@@ -91,12 +91,12 @@ public static class VpnLanRoutePolicy
         }
 
         // Accepts only the RFC 1918 blocks 10/8, 172.16/12 and 192.168/16 by inspecting the first
-        // two octets.
+        // two octets; a 192.168 route shorter than /16 would reach past its block.
         var first = (byte)(route.Address >> 24);
         var second = (byte)(route.Address >> 16);
         return first == 10
             || (first == 172 && second is >= 16 and <= 31)
-            || (first == 192 && second == 168);
+            || (first == 192 && second == 168 && route.Prefix >= 16);
     }
 
     private static bool TryParseIpv4Network(string value, out NetworkRoute route)

@@ -186,7 +186,7 @@ public class VpnTests
         Assert.False(VpnLanRoutePolicy.Overlaps("10.0.0.0/8", "172.16.0.0/12"));
         Assert.False(VpnLanRoutePolicy.IsValid([]));
         Assert.True(VpnLanRoutePolicy.IsValid([], requireAtLeastOne: false));
-        foreach (var bad in new[] { "8.8.8.0/24", "10.0.0.1/8", " 10.0.0.0/8", "172.32.0.0/16", "10.0.0.0/7" })
+        foreach (var bad in new[] { "8.8.8.0/24", "10.0.0.1/8", " 10.0.0.0/8", "172.32.0.0/16", "10.0.0.0/7", "192.168.0.0/13" })
         {
             Assert.False(VpnLanRoutePolicy.IsValid([bad]));
         }

@@ -120,7 +120,7 @@ public sealed class VeltevioViewerSession : IAsyncDisposable
                 break;
             case "secure.control": HandleSecureControl(message); break;
             case "session.rejected": StatusChanged?.Invoke(new ViewerStatus(ViewerState.Failed, message.Reason ?? "Richiesta rifiutata dal PC remoto.")); break;
-            case "session.ended": StatusChanged?.Invoke(new ViewerStatus(ViewerState.Disconnected, message.Reason ?? "Sessione terminata.")); break;
+            case "session.ended": _authenticated = false; StatusChanged?.Invoke(new ViewerStatus(ViewerState.Disconnected, message.Reason ?? "Sessione terminata.")); break;
             case "error": StatusChanged?.Invoke(new ViewerStatus(ViewerState.Failed, message.Error ?? "Errore del relay Veltevio.")); break;
         }
     }
@@ -161,6 +161,7 @@ public sealed class VeltevioViewerSession : IAsyncDisposable
         }
         catch (Exception ex) when (ex is CryptographicException or InvalidDataException or FormatException)
         {
+            _authenticated = false;
             StatusChanged?.Invoke(new ViewerStatus(ViewerState.Failed, "Payload remoto non valido: sessione interrotta."));
         }
     }
