@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace RemoteControlVPN.Core;
 
 public sealed record RemoteMonitorInfo(int Index, string Name, int Width, int Height, bool Primary);

@@ -1,9 +1,3 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using Avalonia.Media.Imaging;
-
 namespace Veltevio.CrossPlatform.Services;
 
 public enum ViewerState
