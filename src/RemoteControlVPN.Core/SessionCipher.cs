@@ -146,11 +146,10 @@ public sealed class SessionCipher : IDisposable
             throw new CryptographicException("Contatore envelope non valido.");
         }
 
-        var tagOffset = HeaderBytes;
         var nonce = CreateNonce(counter);
         var plaintext = new byte[envelope.Length - HeaderBytes - TagBytes];
         using var gcm = new AesGcm(key, TagBytes);
-        gcm.Decrypt(nonce, envelope[(HeaderBytes + TagBytes)..], envelope.Slice(tagOffset, TagBytes), plaintext, aad);
+        gcm.Decrypt(nonce, envelope[(HeaderBytes + TagBytes)..], envelope.Slice(HeaderBytes, TagBytes), plaintext, aad);
         // The counter is recorded only after authentication succeeds, so forged envelopes can't
         // fill the replay window.
         replay.Accept(counter);

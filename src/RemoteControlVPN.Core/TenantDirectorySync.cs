@@ -122,7 +122,7 @@ public static class TenantDirectorySync
         var canonical = CanonicalDocument(snapshot.Directory);
         // The newline-separated prefix binds the hash to one tenant and one revision. The same
         // directory under another tenant or revision yields a different ETag.
-        var binding = System.Text.Encoding.UTF8.GetBytes(
+        var binding = Encoding.UTF8.GetBytes(
             $"veltevio-tenant-directory-v1\n{snapshot.TenantId:D}\n{snapshot.Revision}\n");
         try
         {

@@ -77,7 +77,7 @@ public sealed class VeltevioViewerSession : IAsyncDisposable
         // Pasting needs both Input and Clipboard, because the text is delivered as clipboard
         // content and then typed as a Ctrl+V key sequence.
         if (!_authenticated || !_permissions.Input || !_permissions.Clipboard) throw new InvalidOperationException("Il PC remoto non ha autorizzato tastiera e clipboard.");
-        if (string.IsNullOrEmpty(text) || text.Length > 65536) throw new ArgumentOutOfRangeException(nameof(text), "Il testo da inviare non e' valido.");
+        if (string.IsNullOrEmpty(text) || text.Length > RelayProtocol.MaxClipboardCharacters) throw new ArgumentOutOfRangeException(nameof(text), "Il testo da inviare non e' valido.");
         // The clipboard message is sent before the key sequence so the remote paste reads the new
         // text; reversing the order would paste the previous clipboard.
         await SendSecureAsync(new RelayMessage { Type = "clipboard.text", Text = text }, cancellationToken);
