@@ -13,9 +13,10 @@ namespace Veltevio.CrossPlatform.ViewModels;
 public partial class MainViewModel : ViewModelBase, IAsyncDisposable
 {
     /// <summary>
-    /// VELTEVIO_RELAY_URI points the viewer at another relay, for example a local one.
+    /// The production relay, unless VELTEVIO_RELAY_URI points the viewer at another one, for
+    /// example a local one.
     /// </summary>
-    private static readonly Uri ProductionRelay = new(Environment.GetEnvironmentVariable("VELTEVIO_RELAY_URI") ?? "wss://relay.example/remote-control-vpn/relay");
+    private static readonly Uri RelayUri = new(Environment.GetEnvironmentVariable("VELTEVIO_RELAY_URI") ?? "wss://relay.example/remote-control-vpn/relay");
 
     private readonly VeltevioViewerSession _session = new();
 
@@ -43,7 +44,7 @@ public partial class MainViewModel : ViewModelBase, IAsyncDisposable
 
     public PlatformProfile Profile { get; }
     public string ProductVersion => "Veltevio Mobile 0.6.4";
-    public string RelayLabel => ProductionRelay.Host;
+    public string RelayLabel => RelayUri.Host;
     public bool CanStart => !IsBusy && !IsConnected && !string.IsNullOrWhiteSpace(RemoteCode);
     public bool CanStop => IsBusy || IsConnected;
     public bool HasFrame => RemoteFrame is not null;
@@ -68,7 +69,7 @@ public partial class MainViewModel : ViewModelBase, IAsyncDisposable
             // While IsBusy is true, CanStart stays false, so changing RemoteCode here cannot start
             // a second connect.
             RemoteCode = AccessCode.Format(normalised);
-            await _session.ConnectAsync(ProductionRelay, normalised, DeviceName());
+            await _session.ConnectAsync(RelayUri, normalised, DeviceName());
         }
         catch (Exception ex)
         {
